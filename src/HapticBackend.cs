@@ -24,7 +24,7 @@ internal interface IHapticBackend
     string Status => Ready ? "ready" : "none";
 
     /// <summary>Catalogued waveforms playable on this device.</summary>
-    List<(ushort Wave, string Id)> GetWaveforms();
+    List<(ushort Id, string Name)> GetWaveforms();
 
     /// <summary>Whether this backend can resolve the given waveform key.</summary>
     bool KnowsWave(string wave);

@@ -66,7 +66,7 @@ internal sealed class HidSpecBackend : IHapticBackend
     private readonly List<Dev> _devices = new();
     private readonly object _gate = new();
 
-    public (bool ok, string result) StopPlayback()
+    public (bool Ok, string Reason) StopPlayback()
     {
         List<Dev> ordered;
         // The device list is copied under the gate so that slow HID writes happen outside it and a
@@ -111,7 +111,7 @@ internal sealed class HidSpecBackend : IHapticBackend
     /// Every waveform id any device understands: the named ones in SpecWaves
     /// order, then the unnamed ones sorted by id.
     /// </summary>
-    public List<(ushort id, string name)> GetWaveforms()
+    public List<(ushort Id, string Name)> GetWaveforms()
     {
         lock (_gate)
         {
@@ -330,7 +330,7 @@ internal sealed class HidSpecBackend : IHapticBackend
         return (ordinalOf, durationOf);
     }
 
-    public (bool ok, string result) Play(string wave, double intensity, int count, double pause, double durationMs = 0)
+    public (bool Ok, string Reason) Play(string wave, double intensity, int count, double pause, double durationMs = 0)
     {
         var resolved = ResolveId(wave);
         if (resolved is null) return (false, $"unknown hidspec wave '{wave}' (see /waveforms)");

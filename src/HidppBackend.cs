@@ -37,7 +37,7 @@ internal sealed class HidppBackend : IHapticBackend
     private const ushort LogitechVid = 0x046D;
 
     /// <summary>Case-insensitive check: is <paramref name="s"/> a known HID++ wave name?</summary>
-    public static bool IsWaveName(string s)
+    public bool KnowsWave(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return false;
         // Spaces count as underscores, so "happy alert" matches HAPPY_ALERT.
@@ -92,7 +92,7 @@ internal sealed class HidppBackend : IHapticBackend
         lock (_gate) return _devices.Select(d => d.Label).ToList();
     }
 
-    public List<(ushort id, string name)> GetWaveforms()
+    public List<(ushort Id, string Name)> GetWaveforms()
     {
         lock (_gate)
         {
@@ -313,7 +313,7 @@ internal sealed class HidppBackend : IHapticBackend
     // ------------------------------------------------------------------
     // Play
     // ------------------------------------------------------------------
-    public (bool ok, string msg) Play(string wave, double intensity, int count, double pause, double durationMs = 0)
+    public (bool Ok, string Reason) Play(string wave, double intensity, int count, double pause, double durationMs = 0)
     {
         var resolved = ResolveWave(wave);
         if (resolved == null) return (false, "unknown wave '" + wave + "' (see /waveforms)");

@@ -63,10 +63,12 @@ internal sealed partial class MacBleBackend : IHapticBackend
 
     public bool Ready => _bleReady && _discovered && _hapticIdx != 0;
 
+    public bool KnowsWave(string wave) => HidppWaves.IsName(wave);
+
     /// <summary>Waveforms allowed by the device mask; before discovery, the full catalogue.</summary>
-    public List<(ushort Wave, string Id)> GetWaveforms() => _mask != 0
+    public List<(ushort Id, string Name)> GetWaveforms() => _mask != 0
         ? HidppWaves.FromMask(_mask)
-        : HidppWaves.All.Select(w => ((ushort)w.Wave, w.Id)).ToList();
+        : HidppWaves.All.Select(w => ((ushort)w.id, w.name)).ToList();
 
     /// <summary>Locate the helper binary: environment variable, next to the app, or under mac-ble/.</summary>
     private static string FindHelper()

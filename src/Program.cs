@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
+using Haptics;
 using SocketIOClient;
 
 // ---------------------------------------------------------------------------
@@ -173,6 +174,7 @@ internal static class Program
             });
         }
 
+#if WINDOWS
         // WinRT needs an interactive arm window, so one-shot modes skip it even when it is not
         // disabled.
         if (!noWinRt && !listOnly && onceWave == null)
@@ -180,12 +182,13 @@ internal static class Program
             Log.Info(noArm
                 ? "Starting WinRT backend in detection-only mode (no arm window)."
                 : "Starting WinRT backend (capture window will appear — move the mouse over it to arm).");
-            backends.Add(new WinRtBackend(arm: !noArm));
+            backends.Add(new WinRtBackend(autoArm: !noArm));
         }
         else if (!noWinRt && (listOnly || onceWave != null))
         {
             Log.Info("(--list/--once run without the WinRT backend; it needs interactive arming.)");
         }
+#endif
 
         // Preference: resort so the preferred backend is listed (and thus
         // routed) first when two backends support the same waveform name.

@@ -110,10 +110,12 @@ sealed class WinRtBackend : IHapticBackend
         _started.Wait(TimeSpan.FromSeconds(5));
     }
 
-    public List<(ushort, string)> GetWaveforms()
+    public List<(ushort Id, string Name)> GetWaveforms()
         => _worker?.GetWaveforms() ?? new List<(ushort, string)>();
 
-    public (bool ok, string message) Play(string wave, double intensity, int count,
+    public bool KnowsWave(string wave) => Worker.ResolveName(wave) != null;
+
+    public (bool Ok, string Reason) Play(string wave, double intensity, int count,
                                           double pause, double durationMs = 0)
     {
         var w = _worker;
@@ -121,7 +123,7 @@ sealed class WinRtBackend : IHapticBackend
         return w.Play(wave, intensity, count, pause, durationMs);
     }
 
-    public (bool ok, string message) StopPlayback()
+    public (bool Ok, string Reason) StopPlayback()
     {
         var w = _worker;
         if (w == null) return (false, "winrt backend not started");
