@@ -139,9 +139,9 @@ internal static class HidProbe
 
                 foreach (var rep in desc.Reports.Where(r => r.ReportType == ReportType.Feature))
                 {
-                    // The extra byte holds the report ID. The buffer is never smaller than the
-                    // device's largest feature report.
-                    var buf = new byte[Math.Max(rep.Length + 1, dev.GetMaxFeatureReportLength())];
+                    // Length already counts the report-ID byte. The buffer is never smaller than
+                    // the device's largest feature report.
+                    var buf = new byte[Math.Max(rep.Length, dev.GetMaxFeatureReportLength())];
                     // The leading byte tells GetFeature which report to fetch.
                     buf[0] = rep.ReportID;
                     try

@@ -9,6 +9,9 @@ using Xunit;
 internal sealed class Server : IDisposable
 {
     public static readonly string Dll = Path.Combine(AppContext.BaseDirectory, "haptic-server-multi.dll");
+    /// <summary>Runs the program on the stand-in mouse, as the README's hook start does.</summary>
+    public static readonly Dictionary<string, string> OnMouse =
+        new() { ["DOTNET_STARTUP_HOOKS"] = Path.Combine(AppContext.BaseDirectory, "VirtualMouse.dll") };
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public readonly Process Proc;
@@ -73,9 +76,11 @@ internal sealed class Server : IDisposable
         return s;
     }
 
-    public (int Status, string Body) Get(string pathAndQuery, string? token = null)
+    public (int Status, string Body) Get(string pathAndQuery, string? token = null) => Get(Port, pathAndQuery, token);
+
+    public static (int Status, string Body) Get(int port, string pathAndQuery, string? token = null)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{Port}{pathAndQuery}");
+        using var req = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{port}{pathAndQuery}");
         if (token != null) req.Headers.Add("X-Haptics-Token", token);
         using var resp = Http.Send(req);
         return ((int)resp.StatusCode, resp.Content.ReadAsStringAsync().Result);
