@@ -76,6 +76,17 @@ internal sealed class Server : IDisposable
         return s;
     }
 
+    /// <summary>Waits until what the server printed after <paramref name="from"/> contains <paramref name="text"/>.</summary>
+    public void WaitFor(string text, int from = 0)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!Output[from..].Contains(text))
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"no '{text}' in:\n{Output[from..]}");
+            Thread.Sleep(30);
+        }
+    }
+
     public (int Status, string Body) Get(string pathAndQuery, string? token = null) => Get(Port, pathAndQuery, token);
 
     public static (int Status, string Body) Get(int port, string pathAndQuery, string? token = null)
