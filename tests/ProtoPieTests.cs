@@ -57,7 +57,7 @@ public sealed class BridgedServer : IDisposable
     public BridgedServer()
     {
         Server = Server.Start(Server.OnMouse, "--pp-url", Connect.Url);
-        Server.WaitFor("[PP] Connected to ProtoPie Connect");
+        Connect.Messages(0, 1);   // registered
     }
 
     /// <summary>Sends a line from the stand-in; returns what the server printed while handling it.</summary>
