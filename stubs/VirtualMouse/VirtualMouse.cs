@@ -44,6 +44,7 @@ namespace VirtualMouse
     {
         public const string Name = "MX Master 4";
         public const uint AllWaves = 0x7FFFu | 1u << 0x1B;   // ids 0x00..0x0E and WHISPER_COLLISION 0x1B
+        public const uint NoWhisper = AllWaves & ~(1u << 0x1B);  // the second mouse: no WHISPER_COLLISION
         private const byte HapticIdx = 0x0B, NameIdx = 0x05;
         private const byte InvalidArgument = 0x02, InvalidFeatureIndex = 0x06, InvalidFunctionId = 0x07;
 
@@ -166,7 +167,7 @@ namespace VirtualMouse
         private readonly HidppMouse[] _mice =
         {
             new HidppMouse(1, HidppMouse.AllWaves),
-            new HidppMouse(2, HidppMouse.AllWaves & ~(1u << 0x1B)),
+            new HidppMouse(2, HidppMouse.NoWhisper),
         };
 
         public ReceiverCollection() : base("USB Receiver", 0xC548, new byte[]
@@ -252,7 +253,7 @@ namespace VirtualMouse
         {
             bool found = args.Length == 0 || HidppMouse.Name.Contains(args[0], StringComparison.OrdinalIgnoreCase);
             Console.WriteLine(found ? "EVENT ready" : "EVENT nodevice");
-            var mouse = new HidppMouse(2, HidppMouse.AllWaves & ~(1u << 0x1B));
+            var mouse = new HidppMouse(2, HidppMouse.NoWhisper);
             for (string? line; (line = Console.ReadLine()) != null && line.Trim() != "QUIT";)
             {
                 if (!found || !line.StartsWith("TX ")) continue;
