@@ -114,8 +114,7 @@ internal static class Settings
                     foreach (var spec in o.Hidden)
                     {
                         var key = ParseSpec(spec);
-                        // winrt entries are never hidden.
-                        if (key != null && !key.StartsWith("winrt:", StringComparison.OrdinalIgnoreCase))
+                        if (key != null)
                             _hidden.Add(key);
                     }
                 }

@@ -87,12 +87,13 @@ internal sealed class Server : IDisposable
         }
     }
 
-    public (int Status, string Body) Get(string pathAndQuery, string? token = null) => Get(Port, pathAndQuery, token);
+    public (int Status, string Body) Get(string pathAndQuery, string? token = null, params (string Name, string Value)[] headers) => Get(Port, pathAndQuery, token, headers);
 
-    public static (int Status, string Body) Get(int port, string pathAndQuery, string? token = null)
+    public static (int Status, string Body) Get(int port, string pathAndQuery, string? token = null, params (string Name, string Value)[] headers)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, $"http://localhost:{port}{pathAndQuery}");
         if (token != null) req.Headers.Add("X-Haptics-Token", token);
+        foreach (var (name, value) in headers) req.Headers.Add(name, value);
         using var resp = Http.Send(req);
         return ((int)resp.StatusCode, resp.Content.ReadAsStringAsync().Result);
     }

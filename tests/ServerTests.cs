@@ -39,8 +39,8 @@ public class ServerTests
             Assert.Equal(1.0, st.GetProperty("defaults").GetProperty("intensity").GetDouble());
             Assert.Equal(1, st.GetProperty("defaults").GetProperty("count").GetInt32());
             State(s, "intensity=0.4&count=3&pause=20&multiDevice=1&hide=hidpp:whisper%20collision");
-            st = State(s, "unhide=HidSpec:press");
-            Assert.Equal(new[] { "hidpp:WHISPER_COLLISION", "hidspec:RELEASE" }, Hidden(st));
+            st = State(s, "unhide=HidSpec:press&hide=winrt:step");
+            Assert.Equal(new[] { "hidpp:WHISPER_COLLISION", "hidspec:RELEASE", "winrt:STEP" }, Hidden(st));
         }
         Assert.True(File.Exists(ConfigBackup.Path));
 
@@ -51,7 +51,7 @@ public class ServerTests
             Assert.Equal(3, st.GetProperty("defaults").GetProperty("count").GetInt32());
             Assert.Equal(20, st.GetProperty("defaults").GetProperty("pause").GetDouble());
             Assert.True(st.GetProperty("multiDevice").GetBoolean());
-            Assert.Equal(new[] { "hidpp:WHISPER_COLLISION", "hidspec:RELEASE" }, Hidden(st));
+            Assert.Equal(new[] { "hidpp:WHISPER_COLLISION", "hidspec:RELEASE", "winrt:STEP" }, Hidden(st));
 
             st = State(s, "reset=1");
             Assert.Equal(1.0, st.GetProperty("defaults").GetProperty("intensity").GetDouble());
@@ -61,12 +61,17 @@ public class ServerTests
     }
 
     [Fact]
-    public void ApiTokenIsRequiredOnEveryPathWhenSet()
+    public void ApiTokenIsRequiredOnEveryPathButThePageAndCrossSiteRequestsAreRefused()
     {
         using var s = Server.Start(new Dictionary<string, string> { ["HAPTIC_API_TOKEN"] = "s3cret" }, "--no-pp");
         Assert.Equal(401, s.Get("/health").Status);
         Assert.Equal(401, s.Get("/health", "wrong").Status);
         Assert.Equal(200, s.Get("/health", "s3cret").Status);
+        Assert.Equal(200, s.Get("/").Status);
+
+        Assert.Equal((403, "forbidden: cross-site request"), s.Get("/api/settings?multiDevice=1", "s3cret", ("Sec-Fetch-Site", "cross-site")));
+        Assert.Equal(403, s.Get("/stop", "s3cret", ("Origin", "http://elsewhere.example")).Status);
+        Assert.Equal(200, s.Get("/stop", "s3cret", ("Sec-Fetch-Site", "same-origin"), ("Origin", $"http://localhost:{s.Port}")).Status);
     }
 
     [Fact]

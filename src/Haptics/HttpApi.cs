@@ -118,8 +118,15 @@ internal sealed class HttpApi
             // DNS rebinding check: browser requests must carry a loopback Host header.
             else if (!IsLoopbackHost(ctx.Request.Url?.Host)) { status = 403; rejReason = "forbidden: unexpected Host header"; Log.Warn($"HTTP <- {client} REJECTED (Host '{ctx.Request.UserHostName}' is not loopback) {path}"); }
         }
-        // (b) Optional shared-secret token, required on every path when set.
-        if (rejReason == null && _apiToken != null && ctx.Request.Headers["X-Haptics-Token"] != _apiToken)
+        // (b) A foreign web page may link to the panel but not drive the API: browsers mark its
+        // requests with Sec-Fetch-Site, or with an Origin that is not this server's.
+        string? site = ctx.Request.Headers["Sec-Fetch-Site"], origin = ctx.Request.Headers["Origin"];
+        bool page = path is "/" or "/ui" or "/favicon.ico";
+        if (rejReason == null && !page && (site is "cross-site" or "same-site" || (origin != null && origin != $"http://{ctx.Request.UserHostName}")))
+        { status = 403; rejReason = "forbidden: cross-site request"; Log.Warn($"HTTP <- {client} REJECTED (cross-site request: Origin '{origin}', Sec-Fetch-Site '{site}') {path}"); }
+        // (c) Optional shared-secret token, required on every path but the page itself when set;
+        // the page's script sends it with each request.
+        if (rejReason == null && _apiToken != null && !page && ctx.Request.Headers["X-Haptics-Token"] != _apiToken)
         { status = 401; rejReason = "unauthorized: missing or invalid X-Haptics-Token"; Log.Warn($"HTTP <- {client} REJECTED (bad or missing API token) {path}"); }
         // Rejected requests return before routing, so no command runs, nothing is written to
         // settings, and the usual response log line is never written.
@@ -564,8 +571,19 @@ const normWave = s => s.trim().replaceAll(' ','_').toUpperCase();
 const hideKey = (backend,name) => backend.toLowerCase()+':'+normWave(name);
 const visible = g => g.waves.filter(w => !hiddenSet.has(hideKey(g.name,w.name)));
 
-async function getJSON(u){ const r = await fetch(u); return r.json(); }
-async function getText(u){ const r = await fetch(u); return {ok:r.ok, text:await r.text()}; }
+// With HAPTIC_API_TOKEN set, every call carries the token; a 401 asks for it again.
+let apiToken = sessionStorage.getItem('apiToken') || '';
+async function apiFetch(u){
+  const sent = apiToken;
+  let r = await fetch(u, {headers:{'X-Haptics-Token':sent}});
+  if(r.status===401){
+    if(sent===apiToken){ apiToken = prompt('API token (HAPTIC_API_TOKEN):') || ''; sessionStorage.setItem('apiToken', apiToken); }
+    r = await fetch(u, {headers:{'X-Haptics-Token':apiToken}});
+  }
+  return r;
+}
+async function getJSON(u){ const r = await apiFetch(u); return r.json(); }
+async function getText(u){ const r = await apiFetch(u); return {ok:r.ok, text:await r.text()}; }
 
 function waveSource(){
   const b = $('#backend').value;
