@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Haptics;
@@ -320,15 +321,15 @@ internal sealed class ProtoPieBridge
 {
     private const string AppName = "MX Haptics (multi)";
     /// <summary>
-    /// Value is declared as a string, so a ppMessage whose value arrives as a JSON number may fail
-    /// to deserialize. That failure is logged by the handler.
+    /// Value is kept as raw JSON, so it may arrive as a string or as a JSON number; the handler
+    /// reads it as text either way.
     /// </summary>
     private sealed class PpMessage
     {
         [System.Text.Json.Serialization.JsonPropertyName("messageId")]
         public string? MessageId { get; set; }
         [System.Text.Json.Serialization.JsonPropertyName("value")]
-        public string? Value { get; set; }
+        public JsonElement? Value { get; set; }
     }
 
     private readonly IReadOnlyList<IHapticBackend> _backends;
@@ -422,7 +423,7 @@ internal sealed class ProtoPieBridge
     {
         if (msg == null) return;
         string id = msg.MessageId ?? "";
-        string val = msg.Value ?? "";
+        string val = msg.Value?.ToString() ?? "";
         Log.Info($"[PP] ppMessage id='{id}' value='{val}'");
 
         string wave; double intensity = 1.0; int count = 1; double pause = 0, duration = 0;
@@ -439,7 +440,7 @@ internal sealed class ProtoPieBridge
         {
             wave = id;
             // An unparsable value leaves intensity at 1.0.
-            if (double.TryParse(val, out double iv)) intensity = iv;
+            if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out double iv)) intensity = iv;
         }
         else return;   // not ours
 
@@ -506,10 +507,10 @@ internal sealed class ProtoPieBridge
             var parts = value.Split(',', ';').Select(s => s.Trim()).ToArray();
             if (parts.Length == 0 || string.IsNullOrWhiteSpace(parts[0])) return false;
             wave = parts[0];
-            if (parts.Length > 1 && double.TryParse(parts[1], out double inten)) intensity = inten;
+            if (parts.Length > 1 && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double inten)) intensity = inten;
             if (parts.Length > 2 && int.TryParse(parts[2], out int cnt)) count = cnt;
-            if (parts.Length > 3 && double.TryParse(parts[3], out double p)) pause = p;
-            if (parts.Length > 4 && double.TryParse(parts[4], out double d)) duration = d;
+            if (parts.Length > 3 && double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double p)) pause = p;
+            if (parts.Length > 4 && double.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) duration = d;
             return true;
         }
     }

@@ -48,7 +48,10 @@ internal sealed class ProtoPieConnect : IDisposable
     public void Dispose() { try { _node.Kill(); } catch { } _node.WaitForExit(); _node.Dispose(); }
 }
 
-/// <summary>The server as Program.Main starts it, bridged to the stand-in, on the stand-in mouse.</summary>
+/// <summary>
+/// The server as Program.Main starts it, bridged to the stand-in, on the stand-in mouse, under a locale
+/// with decimal commas: the messages' numbers have decimal points whatever the locale.
+/// </summary>
 public sealed class BridgedServer : IDisposable
 {
     internal readonly ProtoPieConnect Connect = new(Server.FreePort());
@@ -56,7 +59,7 @@ public sealed class BridgedServer : IDisposable
 
     public BridgedServer()
     {
-        Server = Server.Start(Server.OnMouse, "--pp-url", Connect.Url);
+        Server = Server.Start(new Dictionary<string, string>(Server.OnMouse) { ["LC_ALL"] = "de_DE.UTF-8" }, "--pp-url", Connect.Url);
         Connect.Messages(0, 1);   // registered
     }
 
@@ -91,6 +94,9 @@ public class ProtoPieBridgeTests : IClassFixture<BridgedServer>
         var (id, value) = Assert.Single(_b.Connect.Messages(from, 1));
         Assert.Equal("HAPTIC_RESULT", id);
         Assert.StartsWith("OK KNOCK (0x0C) level=50 count=1", value);
+
+        printed = _b.Handle("{\"messageId\":\"KNOCK\",\"value\":0.25}", "[PP] -> [hidpp] OK KNOCK");
+        Assert.Contains("[VirtualMouse] hidpp dev=1 setLevel enable=1 level=25", printed);
     }
 
     [Fact]
