@@ -389,14 +389,15 @@ internal sealed class HidSpecBackend : IHapticBackend
         }
 
         // When a device lacks either repeat field, each play goes out as its own report and the
-        // calling thread sleeps between them while holding the device lock, so other operations on
+        // calling thread sleeps between them, for the waveform's duration plus the pause as the
+        // firmware's retrigger period would, while holding the device lock, so other operations on
         // that device wait for the whole sequence.
         for (int i = 0; i < count; i++)
         {
             var report = BuildReport(dev, ordinal, intensity, 0, 0);
             dev.Stream.Write(report);
-            if (i < count - 1 && pause > 0)
-                System.Threading.Thread.Sleep((int)pause);
+            if (i < count - 1 && pause + durMs > 0)
+                System.Threading.Thread.Sleep((int)(pause + durMs));
         }
         return true;
     }
