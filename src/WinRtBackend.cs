@@ -181,9 +181,11 @@ sealed class WinRtBackend : IHapticBackend
                 if (logical == null)
                     return null;
                 using var stream = asm.GetManifestResourceStream(logical);
-                // Image.FromStream normally needs its stream kept open while the image is used,
-                // and this stream is disposed on return.
-                return stream == null ? null : Image.FromStream(stream);
+                if (stream == null) return null;
+                // Image.FromStream needs its stream kept open while the image is used, so the
+                // image is copied into a bitmap that outlives the stream disposed on return.
+                using var image = Image.FromStream(stream);
+                return new Bitmap(image);
             }
             catch
             {
@@ -202,6 +204,7 @@ sealed class WinRtBackend : IHapticBackend
         private System.Windows.Forms.Timer? _armedWatch;
         private int _absentTicks;
         private int _waitingAbsentChecks;
+        private volatile int _stops;
 
         public bool Armed => _armed;
         public HapticCaps Caps { get; private set; }
@@ -391,13 +394,13 @@ sealed class WinRtBackend : IHapticBackend
                 };
                 _capture.MouseMove += (_, _) => Poll();
                 // Clearing the field here makes ShowCapture and ArmState treat the window as gone.
-                _capture.FormClosed += (_, _) => _capture = null;
+                _capture.FormClosed += (s, _) => { ((Form)s!).BackgroundImage?.Dispose(); _capture = null; };
             }
             else if (_waitingImage != null)
             {
                 // A reused window may still show the success artwork, so it is reset to the
                 // waiting image.
-                _capture.BackgroundImage = ScaleForWindow(_waitingImage, _capture!.ClientSize);
+                using (_capture!.BackgroundImage) _capture.BackgroundImage = ScaleForWindow(_waitingImage, _capture.ClientSize);
             }
 
             _capture!.Show();
@@ -577,7 +580,7 @@ sealed class WinRtBackend : IHapticBackend
             // once.
             if (_successImage != null && cap.BackgroundImage != null)
             {
-                cap.BackgroundImage = ScaleForWindow(_successImage, cap.ClientSize);
+                using (cap.BackgroundImage) cap.BackgroundImage = ScaleForWindow(_successImage, cap.ClientSize);
                 // The delayed close acts on the window captured here, not on _capture, so a window
                 // opened later is not closed by it.
                 var closeTimer = new System.Windows.Forms.Timer { Interval = 1200 };
@@ -626,49 +629,51 @@ sealed class WinRtBackend : IHapticBackend
             // A count of zero or less is treated as a single play.
             int n = Math.Max(1, count);
 
-            // Send on the UI thread, where the controller was obtained.
-            Invoke(new Action(() =>
+            // Each send runs on the UI thread, where the controller was obtained. The waits between
+            // sends stay on this thread, so the UI thread keeps running and a stop ends the sequence.
+            int stops = _stops;
+            try
             {
-                try
+                switch (mode)
                 {
-                    switch (mode)
-                    {
-                        case "hw-duration":
-                            for (int i = 0; i < n; i++)
-                            {
-                                _controller!.SendHapticFeedbackForDuration(
-                                    fb, intensity, TimeSpan.FromMilliseconds(durationMs));
-                                // Sends are spaced by the pulse length plus the pause. For
-                                // example, 300ms with a 100ms pause gives a 400ms sleep between
-                                // sends and none after the last.
-                                if (i < n - 1)
-                                    Thread.Sleep((int)(durationMs + Math.Max(0, pause)));
-                            }
-                            break;
-                        case "soft-stop":
-                            for (int i = 0; i < n; i++)
-                            {
-                                _controller!.SendHapticFeedback(fb, intensity);
-                                Thread.Sleep((int)durationMs);
-                                _controller!.StopFeedback();
-                                if (i < n - 1)
-                                    Thread.Sleep((int)Math.Max(0, pause));
-                            }
-                            break;
-                        default:
-                            // With a count above 1 the device repeats the wave itself and inserts
-                            // the pause. A single play ignores the pause.
+                    case "hw-duration":
+                        for (int i = 0; i < n && stops == _stops; i++)
+                        {
+                            Invoke(new Action(() => _controller!.SendHapticFeedbackForDuration(
+                                fb, intensity, TimeSpan.FromMilliseconds(durationMs))));
+                            // Sends are spaced by the pulse length plus the pause. For
+                            // example, 300ms with a 100ms pause gives a 400ms sleep between
+                            // sends and none after the last.
+                            if (i < n - 1)
+                                Thread.Sleep((int)(durationMs + Math.Max(0, pause)));
+                        }
+                        break;
+                    case "soft-stop":
+                        for (int i = 0; i < n && stops == _stops; i++)
+                        {
+                            Invoke(new Action(() => _controller!.SendHapticFeedback(fb, intensity)));
+                            Thread.Sleep((int)durationMs);
+                            Invoke(new Action(() => _controller!.StopFeedback()));
+                            if (i < n - 1)
+                                Thread.Sleep((int)Math.Max(0, pause));
+                        }
+                        break;
+                    default:
+                        // With a count above 1 the device repeats the wave itself and inserts
+                        // the pause. A single play ignores the pause.
+                        Invoke(new Action(() =>
+                        {
                             if (n > 1)
                                 _controller!.SendHapticFeedbackForPlayCount(
                                     fb, intensity, n, TimeSpan.FromMilliseconds(pause));
                             else
                                 _controller!.SendHapticFeedback(fb, intensity);
-                            break;
-                    }
-                    ok = true;
+                        }));
+                        break;
                 }
-                catch (Exception ex) { err = ex.Message; }
-            }));
+                ok = true;
+            }
+            catch (Exception ex) { err = ex.Message; }
 
             if (!ok)
                 return (false, "winrt send failed: " + err);
@@ -695,6 +700,8 @@ sealed class WinRtBackend : IHapticBackend
             if (!_armed || _controller == null)
                 return (false, "winrt backend not armed");
             bool ok = false; string err = "";
+            // Ends a sequence that Play is still sending.
+            _stops++;
             Invoke(new Action(() =>
             {
                 try { _controller!.StopFeedback(); ok = true; }
