@@ -68,7 +68,6 @@ internal sealed class HidppBackend : IHapticBackend
         /// reply is sent again next time.
         /// </summary>
         public int LastLevel = -1;            // persistent-level shadow: skip repeat setLevel
-        public readonly object Lock = new();
     }
     private readonly List<DevEntry> _devices = new();
     private readonly object _gate = new();
@@ -225,6 +224,8 @@ internal sealed class HidppBackend : IHapticBackend
         // 2) Capability + human name per responding device, all on this
         //    collection's stream.
         bool heldFirst = false;
+        // A device added below can already be played on this stream while the rest are queried.
+        lock (s)
         foreach (var kv in known.OrderBy(k => k.Key))
         {
             byte devIdx = kv.Key, featIdx = kv.Value;
@@ -343,7 +344,9 @@ internal sealed class HidppBackend : IHapticBackend
         var sw = Stopwatch.StartNew();
         foreach (var d in targets)
         {
-            lock (d.Lock)
+            // Devices paired to one receiver share its stream, so requests are serialised per
+            // stream: another device's request must not read and drop this one's reply.
+            lock (d.Stream)
             {
                 try
                 {

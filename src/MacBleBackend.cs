@@ -123,7 +123,8 @@ internal sealed partial class MacBleBackend : IHapticBackend
             var proc = Process.Start(psi);
             if (proc == null) { Log.Warn("[mac-ble] failed to start helper."); return false; }
             // Assigned before wiring Exited, so OnHelperExited's identity check recognises this
-            // process.
+            // process. The exited helper it replaces is released.
+            _proc?.Dispose();
             _proc = proc;
 
             proc.OutputDataReceived += (_, e) => { if (e.Data != null) OnHelperLine(e.Data); };
