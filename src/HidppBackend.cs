@@ -42,7 +42,7 @@ internal sealed class HidppBackend : IHapticBackend
         if (string.IsNullOrWhiteSpace(s)) return false;
         // Spaces count as underscores, so "happy alert" matches HAPPY_ALERT.
         string norm = s.Trim().Replace(' ', '_');
-        return AllWaves.Any(w => w.Item2.Equals(norm, StringComparison.OrdinalIgnoreCase));
+        return AllWaves.Any(w => w.name.Equals(norm, StringComparison.OrdinalIgnoreCase));
     }
 
     // ------------------------------------------------------------------
@@ -75,7 +75,7 @@ internal sealed class HidppBackend : IHapticBackend
     /// <summary>
     /// Each id doubles as the bit position in a device's wave mask.
     /// </summary>
-    private static readonly (byte, string)[] AllWaves =
+    private static readonly (byte id, string name)[] AllWaves =
     {
         (0x00,"SHARP_STATE_CHANGE"),(0x01,"DAMP_STATE_CHANGE"),(0x02,"SHARP_COLLISION"),
         (0x03,"DAMP_COLLISION"),(0x04,"SUBTLE_COLLISION"),(0x05,"HAPPY_ALERT"),
@@ -99,7 +99,7 @@ internal sealed class HidppBackend : IHapticBackend
             foreach (var d in _devices) union |= d.WaveMask;
             // The union lists every wave that at least one device supports. Play filters again per
             // device, so not every listed wave plays on every device.
-            return AllWaves.Where(w => (union & (1u << w.Item1)) != 0).Select(w => ((ushort)w.Item1, w.Item2)).ToList();
+            return AllWaves.Where(w => (union & (1u << w.id)) != 0).Select(w => ((ushort)w.id, w.name)).ToList();
         }
     }
 
@@ -170,12 +170,11 @@ internal sealed class HidppBackend : IHapticBackend
         // 1) Ask every device index for the haptic feature via root
         //    getFeatureID; replies carry the real device index. After the
         //    first hit the sweep continues only briefly for further devices.
-        const byte probeSwId = SwId;
-        // Every device index (0xFF and 1..6) is asked for the root getFeatureID of 0x19B0, which
-        // is FeatureHaptic split into hi/lo bytes. All requests go out before any reply is read,
-        // and the replies are read back in whatever order they arrive.
+        // Every device index (0xFF and 1..6) is asked for the root getFeatureID of FeatureHaptic,
+        // split into hi/lo bytes. All requests go out before any reply is read, and the replies
+        // are read back in whatever order they arrive.
         foreach (byte wake in new byte[] { 0xFF, 1, 2, 3, 4, 5, 6 })
-            SendRaw(s, wake, 0, new byte[] { 0x19, 0xB0 }, maxOut);
+            SendRaw(s, wake, 0, new byte[] { FeatureHaptic >> 8, FeatureHaptic & 0xFF }, maxOut);
         var known = new Dictionary<byte, byte>();           // devIdx -> featIdx (confirmed haptic)
         var buf = new byte[maxIn];
         // The whole sweep for one collection is bounded at 2.2 s.
@@ -197,7 +196,7 @@ internal sealed class HidppBackend : IHapticBackend
                 if (Trace) Log.Info($"[HID++]     ← rid=0x{buf[0]:X2} dev={buf[1]} f=0x{buf[2]:X2} " +
                                     $"fn=0x{buf[3]:X2} : {BitConverter.ToString(buf, 0, Math.Min(read, 12))}");
                 // getFeatureID reply: [rid][devIdx] 00 0a [featIdx] …
-                if (buf[2] == 0x00 && buf[3] == probeSwId)
+                if (buf[2] == 0x00 && buf[3] == SwId)
                 {
                     byte gotIdx = buf[1];
                     byte haptic = buf[4];   // requested id was at params[0..1] -> reply params[0]
@@ -252,7 +251,7 @@ internal sealed class HidppBackend : IHapticBackend
                     _devices.Add(entry);
                 }
                 heldFirst = true; added++;
-                int nWaves = AllWaves.Count(w => (mask & (1u << w.Item1)) != 0);
+                int nWaves = AllWaves.Count(w => (mask & (1u << w.id)) != 0);
                 Log.Info($"[HID++]   FOUND haptic device: {entry.Label}, featureIdx=0x{featIdx:X2}, " +
                          $"waveMask=0x{mask:X8} ({nWaves} waveforms), fourLevelIntensity={fourLevel}");
                 LogFirmwareInfo(s, devIdx, maxIn, maxOut);
@@ -269,7 +268,7 @@ internal sealed class HidppBackend : IHapticBackend
     private static void SendRaw(HidStream s, byte devIdx, byte featIdx, ReadOnlySpan<byte> parms, int maxOut)
     {
         // Function 0 with the swId gives the same byte 3 that the probe loop matches against
-        // probeSwId.
+        // SwId.
         byte fnSw = (byte)((0x0 << 4) | SwId);
         var req = new byte[maxOut];
         req[0] = 0x11; req[1] = devIdx; req[2] = featIdx; req[3] = fnSw;
@@ -299,7 +298,7 @@ internal sealed class HidppBackend : IHapticBackend
                 var fv = Request(s, devIdx, fw.Value, 0x10, new byte[] { (byte)e }, maxIn, maxOut, 600); // getFwInfo
                 if (fv == null) continue;
                 string raw = BitConverter.ToString(fv, 0, 8);   // p0 type, p1-3 prefix, p4-5 version, p6-7 build
-                string type = (fv[0]) switch { 0 => "main/app", 1 => "bootloader", 2 => "hardware", 3 => "touchpad", 4 => "optical", 5 => "softdevice", _ => $"type{fv[0]}" };
+                string type = fv[0] switch { 0 => "main/app", 1 => "bootloader", 2 => "hardware", 3 => "touchpad", 4 => "optical", 5 => "softdevice", _ => $"type{fv[0]}" };
                 string prefix = $"{(char)fv[1]}{(char)fv[2]}{(char)fv[3]}";
                 // The version bytes are BCD, so each nibble is one decimal digit. For example,
                 // 0x12 gives 12 and 0x05 gives 5.
@@ -389,12 +388,12 @@ internal sealed class HidppBackend : IHapticBackend
         // unlisted id such as 0x10 is rejected.
         string norm = wave.Trim().Replace(' ', '_');
         foreach (var w in AllWaves)
-            if (w.Item2.Equals(norm, StringComparison.OrdinalIgnoreCase)) return w;
+            if (w.name.Equals(norm, StringComparison.OrdinalIgnoreCase)) return w;
         try
         {
             byte raw = wave.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
                        ? Convert.ToByte(wave[2..], 16) : byte.Parse(wave);
-            foreach (var w in AllWaves) if (w.Item1 == raw) return w;
+            foreach (var w in AllWaves) if (w.id == raw) return w;
         }
         catch { }
         return null;
@@ -458,7 +457,7 @@ internal sealed class HidppBackend : IHapticBackend
     {
         // Only the high nibble of fnHigh is kept, so callers pass function n as n<<4 (0x10 = fn 1,
         // 0x40 = fn 4).
-        byte fnSw = (byte)(((fnHigh & 0xF0)) | SwId);
+        byte fnSw = (byte)((fnHigh & 0xF0) | SwId);
         var req = new byte[maxOut];
         req[0] = 0x11; req[1] = devIdx; req[2] = featIdx; req[3] = fnSw;
         for (int i = 0; i < parms.Length && i < 16; i++) req[4 + i] = parms[i];
