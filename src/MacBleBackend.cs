@@ -239,7 +239,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
             {
                 _rxResult = bytes;
                 _waiting = false;
-                _rxSignal?.Set();
+                _rxSignal.Set();
             }
         }
     }
@@ -261,7 +261,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
                 _expFunc = frame.Length > 1 ? frame[1] : (byte)0;
                 _rxResult = null;
                 _waiting = true;
-                _rxSignal?.Reset();
+                _rxSignal.Reset();
             }
             try
             {
@@ -276,7 +276,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
 
             // On timeout, clearing _waiting under the lock stops a late reply from being taken as
             // the answer to the next request.
-            if (!_rxSignal!.WaitOne(timeoutMs))
+            if (!_rxSignal.WaitOne(timeoutMs))
             {
                 lock (_waitLock) _waiting = false;
                 return null;
@@ -311,7 +311,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
         }
 
         // 2) IRoot.GetFeature(0x19B0 Haptic)
-        var r = Transact(new byte[] { 0x00, 0x01, 0x19, 0xB0 }, timeoutMs: 1000);
+        var r = Transact(new byte[] { 0x00, SwId, FeatureHaptic >> 8, FeatureHaptic & 0xFF }, timeoutMs: 1000);
         // Feature index 0 is the root, so a reply index of 0 means the feature is absent.
         if (r == null || r[0] == 0xFF || r.Length < 3 || r[2] == 0)
         {
@@ -321,7 +321,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
         _hapticIdx = r[2];
 
         // 3) query the haptic feature for its waveform support mask
-        var g = Transact(new[] { _hapticIdx, (byte)0x01 }, timeoutMs: 1000);
+        var g = Transact(new[] { _hapticIdx, SwId }, timeoutMs: 1000);
         // Mask is bytes 6..9 big-endian; on a short or error reply the previous mask stays.
         if (g != null && g[0] != 0xFF && g.Length >= 10)
             _mask = ((uint)g[6] << 24) | ((uint)g[7] << 16) | ((uint)g[8] << 8) | g[9];
@@ -341,11 +341,11 @@ internal sealed partial class MacBleBackend : IHapticBackend
     {
         var w = HidppWaves.Resolve(wave);
         if (w == null) return (false, $"unknown wave '{wave}' (see /waveforms)");
-        var (waveByte, id) = w.Value;
+        var (waveByte, name) = w.Value;
         if (!Ready) return (false, "mac-ble not ready (no Bluetooth link — try /rediscover)");
         // A wave byte of 32 or more would shift past the uint mask width.
         if (_mask != 0 && (_mask & (1u << waveByte)) == 0)
-            return (false, $"device does not support waveform {id} (0x{waveByte:X2})");
+            return (false, $"device does not support waveform {name} (0x{waveByte:X2})");
 
         // Intensity maps to 0..100, e.g. 0.456 becomes 46; out-of-range values are clamped.
         int level = (int)Math.Round(Math.Clamp(intensity, 0, 1) * 100);
@@ -383,7 +383,7 @@ internal sealed partial class MacBleBackend : IHapticBackend
         sw.Stop();
         if (fired <= 0) return (false, "play failed: " + last);
         // elapsed covers the helper round-trips (setLevel+play+gaps).
-        return (true, $"OK {id} (0x{waveByte:X2}) level={level} count={fired}/{repeat} gap={gapMs}ms " +
+        return (true, $"OK {name} (0x{waveByte:X2}) level={level} count={fired}/{repeat} gap={gapMs}ms " +
                       $"elapsed={sw.ElapsedMilliseconds}ms | note: level is a persistent device setting");
     }
 
