@@ -69,17 +69,17 @@ internal static class Program
                 // settings or backends are touched.
                 case "--strings":
                     string dir = args[++i];
-                    string? pat2 = (i + 1 < args.Length && !args[i + 1].StartsWith("--")) ? args[++i] : null;
-                    StringScan.Run(dir, pat2);
+                    string? pattern = (i + 1 < args.Length && !args[i + 1].StartsWith("--")) ? args[++i] : null;
+                    StringScan.Run(dir, pattern);
                     return 0;
                 case "--probe": HidProbe.Run(false); return 0;
                 case "--probe-all": HidProbe.Run(true); return 0;
                 case "--find-owner":
-                    int lw = 15;
+                    int seconds = 15;
                     // The window length is consumed only when the next argument parses as an int.
                     // Otherwise that argument is handled as the next option.
-                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out int parsed)) { lw = parsed; i++; }
-                    HandleFinder.Run(lw);
+                    if (i + 1 < args.Length && int.TryParse(args[i + 1], out int parsed)) { seconds = parsed; i++; }
+                    HandleFinder.Run(seconds);
                     return 0;
                 case "--once": onceWave = args[++i]; break;
                 case "--intensity": intensity = double.Parse(args[++i]); break;
@@ -226,9 +226,9 @@ internal static class Program
                 Log.Err($"No backend knows wave '{onceWave}'.");
                 return 1;
             }
-            var (okO, detO) = target.Play(onceWave, intensity, count, pause);
-            Log.Info($"[{target.Name}] {detO}");
-            return okO ? 0 : 1;
+            var (ok, detail) = target.Play(onceWave, intensity, count, pause);
+            Log.Info($"[{target.Name}] {detail}");
+            return ok ? 0 : 1;
         }
 
         // ---- serve -----------------------------------------------------------

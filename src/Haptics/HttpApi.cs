@@ -219,11 +219,11 @@ internal sealed class HttpApi
                 {
                     // A named backend is stopped whether it is ready or not; with no name, only
                     // ready backends get a stop.
-                    string? selB = q["backend"] ?? q["b"];
-                    var targetS = (selB != null
-                        ? _backends.Where(b => b.Name.Equals(selB, StringComparison.OrdinalIgnoreCase))
+                    string? sel = q["backend"] ?? q["b"];
+                    var targets = (sel != null
+                        ? _backends.Where(b => b.Name.Equals(sel, StringComparison.OrdinalIgnoreCase))
                         : _backends.Where(b => b.Ready)).ToList();
-                    var msgs = targetS.Select(b => { var (_, m) = b.StopPlayback(); return $"[{b.Name}] {m}"; }).ToList();
+                    var msgs = targets.Select(b => { var (_, m) = b.StopPlayback(); return $"[{b.Name}] {m}"; }).ToList();
                     // An empty target list means the name matched nothing, or no backend is ready.
                     body = msgs.Count > 0 ? string.Join("\n", msgs) : "no matching backend";
                     break;
@@ -241,7 +241,7 @@ internal sealed class HttpApi
                     double pause = Math.Clamp(ParseD(q["pause"] ?? q["p"], 0), 0, 10000);
                     // A duration of 0 means no duration is requested, so routing then ignores the
                     // Duration capability.
-                    double duration = Math.Clamp(ParseD(q["duration"] ?? q["d"], 0), 0, 60000);   // satiation ms (0 = backend default)
+                    double duration = Math.Clamp(ParseD(q["duration"] ?? q["d"], 0), 0, 60000);   // play duration ms (0 = backend default)
                     string? sel = q["backend"] ?? q["b"];             // explicit backend override
 
                     Log.Info($"     parsed wave='{wave}' intensity={intensity} count={count} pause={pause} duration={duration} backend={sel ?? "auto"}");
