@@ -181,8 +181,8 @@ internal static class HidProbe
         {
             // The duration for entry i starts after all n IDs. With n = 4 and i = 3, that is 1 + 8
             // + 6 = byte 15.
-            int dRow = 1 + n * 2 + i * 2;
-            int ms = (dRow + 1 < buf.Length) ? (buf[dRow] | (buf[dRow + 1] << 8)) : -1;
+            int dOff = 1 + n * 2 + i * 2;
+            int ms = (dOff + 1 < buf.Length) ? (buf[dOff] | (buf[dOff + 1] << 8)) : -1;
             // The printed ordinal is i + 3, so the first listed waveform shows as 3.
             Console.WriteLine($"       {i + 3,9}  0x{ids[i]:X4}  {SpecWaveName(ids[i]),-12} {ms}ms");
         }
@@ -199,14 +199,14 @@ internal static class HidProbe
     {
         // A failed cast or read yields no usages, so one bad item does not stop the listing of the
         // rest.
-        try { return ((DescriptorItem)item).Usages.GetAllValues().ToList(); }
+        try { return item.Usages.GetAllValues().ToList(); }
         catch { return Enumerable.Empty<uint>(); }
     }
 
     private static IEnumerable<uint> SafeUsages(DataItem item)
     {
         // Repeated usages within one data item are collapsed, so each prints only once.
-        try { return ((DescriptorItem)item).Usages.GetAllValues().Distinct().ToList(); }
+        try { return item.Usages.GetAllValues().Distinct().ToList(); }
         catch { return Enumerable.Empty<uint>(); }
     }
 

@@ -103,8 +103,7 @@ internal sealed class HidSpecBackend : IHapticBackend
 
     public string Refresh()
     {
-        int n = Discover();
-        return $"hidspec: rediscovered {n} device(s)";
+        return $"hidspec: rediscovered {Discover()} device(s)";
     }
 
     /// <summary>
@@ -345,7 +344,7 @@ internal sealed class HidSpecBackend : IHapticBackend
         ordered = Settings.ApplyDevicePolicy(ordered);
 
         // Counts of zero or below are treated as a single play.
-        int count0 = Math.Max(1, count);
+        int n = Math.Max(1, count);
         int played = 0;
         string lastErr = "";
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -355,7 +354,7 @@ internal sealed class HidSpecBackend : IHapticBackend
         {
             lock (d.Lock)
             {
-                try { if (PlayOn(d, wid, intensity, count0, pause)) played++; }
+                try { if (PlayOn(d, wid, intensity, n, pause)) played++; }
                 catch (Exception ex) { lastErr = ex.Message; }
             }
         }
@@ -365,9 +364,9 @@ internal sealed class HidSpecBackend : IHapticBackend
         // one.
         double durMs = ordered[0].DurationMs.GetValueOrDefault(wid);
         // The estimate is count plays plus count-1 pauses: 3 × 120 + 2 × 50 = 460 ms.
-        double estTotal = count0 * durMs + Math.Max(0, count0 - 1) * pause;
+        double estTotal = n * durMs + Math.Max(0, n - 1) * pause;
         if (played <= 0) return (false, "hidspec send failed: " + (lastErr.Length > 0 ? lastErr : "unknown"));
-        return (true, $"OK {name} (0x{wid:X4}) intensity={intensity:0.00} count={count0} pause={pause}ms " +
+        return (true, $"OK {name} (0x{wid:X4}) intensity={intensity:0.00} count={n} pause={pause}ms " +
                       $"| duration={durMs}ms est-total≈{estTotal}ms | devices={played}/{ordered.Count} elapsed={sw.ElapsedMilliseconds}ms");
     }
 

@@ -152,7 +152,7 @@ sealed class WinRtBackend : IHapticBackend
     // ------------------------------------------------------------------
     // Lives on the UI thread; all haptics calls are made there.
     private sealed class Worker : Form
-        {
+    {
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
 
@@ -274,7 +274,7 @@ sealed class WinRtBackend : IHapticBackend
                 Log.Info($"[WinRT] IsHapticDevicePresent() = {WinRtBackend.SafeIsPresent()}");
         }
 
-        public List<(ushort, string)> GetWaveforms()
+        public List<(ushort Id, string Name)> GetWaveforms()
             => _byId.Keys.OrderBy(k => k).Select(k => (k, NameOf(k))).ToList();
 
         /// <summary>Show the capture window and keep polling until it is actually armed.</summary>
@@ -598,8 +598,8 @@ sealed class WinRtBackend : IHapticBackend
             }
         }
 
-        public (bool ok, string message) Play(string wave, double intensity, int count,
-                                              double pause, double durationMs = 0)
+        public (bool Ok, string Reason) Play(string wave, double intensity, int count,
+                                             double pause, double durationMs = 0)
         {
             // Refuses playback until armed; the controller exists only after a successful poll.
             if (!_armed || _controller == null)
@@ -695,7 +695,7 @@ sealed class WinRtBackend : IHapticBackend
                 $" est-total≈{total}ms");
         }
 
-        public (bool ok, string message) StopPlayback()
+        public (bool Ok, string Reason) StopPlayback()
         {
             if (!_armed || _controller == null)
                 return (false, "winrt backend not armed");
