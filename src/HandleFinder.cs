@@ -79,10 +79,10 @@ internal static class HandleFinder
                     foreach (uint u in item.Usages.GetAllValues()) { usage = u; break; }
                 // Usage packs the page in the high 16 bits and the id in the low 16; page 0x01
                 // with id 0x02 is the generic desktop mouse.
-                int up = (int)(usage >> 16), uid = (int)(usage & 0xFFFF);
+                int page = (int)(usage >> 16), id = (int)(usage & 0xFFFF);
 
-                if (up == 0x0E) label = "HAPTICS (the question)";
-                else if (up == 0x01 && uid == 0x02) label = "Mouse (control — must have an owner)";
+                if (page == 0x0E) label = "HAPTICS (the question)";
+                else if (page == 0x01 && id == 0x02) label = "Mouse (control — must have an owner)";
                 else continue;
             }
             catch { continue; }
@@ -182,14 +182,14 @@ internal static class HandleFinder
     static void ScanOnce(List<(string Label, string Path, string Kernel)> targets,
                          Dictionary<string, HashSet<string>> found)
     {
-        int buf = 1 << 20;
+        int size = 1 << 20;
         IntPtr ptr = IntPtr.Zero;
         try
         {
             do
             {
-                ptr = Marshal.AllocHGlobal(buf);
-                int status = NtQuerySystemInformation(SystemExtendedHandleInformation, ptr, buf, out int ret);
+                ptr = Marshal.AllocHGlobal(size);
+                int status = NtQuerySystemInformation(SystemExtendedHandleInformation, ptr, size, out int ret);
                 if (status == 0) break;
                 Marshal.FreeHGlobal(ptr); ptr = IntPtr.Zero;
                 // Only STATUS_INFO_LENGTH_MISMATCH is retried; any other failure abandons this
@@ -198,10 +198,10 @@ internal static class HandleFinder
                 // Each retry at least doubles the buffer and adds 64 KiB of headroom over the size
                 // just reported, since new handles can appear between calls; 1 MiB becomes 2 MiB
                 // unless ret is larger.
-                buf = Math.Max(buf * 2, ret + 0x10000);
+                size = Math.Max(size * 2, ret + 0x10000);
                 // The scan stops at 128 MiB, so a machine with an enormous handle table yields an
                 // empty sweep rather than an unbounded allocation.
-                if (buf > (128 << 20)) return;
+                if (size > (128 << 20)) return;
             } while (true);
 
             // The count is read as a pointer-sized value, matching the 8-byte NumberOfHandles only
