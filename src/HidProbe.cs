@@ -197,8 +197,7 @@ internal static class HidProbe
     };
     private static IEnumerable<uint> SafeUsages(DeviceItem item)
     {
-        // A failed cast or read yields no usages, so one bad item does not stop the listing of the
-        // rest.
+        // A failed read yields no usages, so one bad item does not stop the listing of the rest.
         try { return item.Usages.GetAllValues().ToList(); }
         catch { return Enumerable.Empty<uint>(); }
     }
